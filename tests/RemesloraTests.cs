@@ -22,7 +22,7 @@ public class RemesloraTests : IDisposable
     }
 
     // The process ids of the servers started from this test's runtime folder.
-    string Servers() => Run("pgrep", "-f", temp).Output;
+    string Servers() => Run("pgrep", "-f", temp + "/Remeslora-Windows/runtime").Output;
 
     public void Dispose()
     {
